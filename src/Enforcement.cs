@@ -213,7 +213,7 @@ namespace SyviTo
                     var punishment = ActiveOf(c);
                     // A planning-stage break case with no punishment, none queued and the break
                     // over has nothing left to do.
-                    if (punishment == null && c.status == CaseStatus.Active && c.IsBreakCase && c.stage == LawStage.Planning
+                    if (punishment == null && c.status == CaseStatus.Open && c.IsBreakCase && c.stage == LawStage.Planning
                         && !IsQueued(c, CaseTask.Punish) && !CaseFiler.StillInBreak(c))
                     {
                         comp.CloseCase(c, "BreakEnded");

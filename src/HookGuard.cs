@@ -19,7 +19,7 @@ namespace SyviTo
             try { body(); } catch (Exception e) { Fail(where, e); }
         }
 
-        public static T Run<T>(string where, Func<T> body, T fallback)
+        public static T Run<T>(string where, Func<T> body, T fallback = default)
         {
             // On a throw the caller gets the fallback instead of an exception.
             try { return body(); } catch (Exception e) { Fail(where, e); return fallback; }

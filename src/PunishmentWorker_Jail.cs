@@ -27,7 +27,7 @@ namespace SyviTo
             // ticks.
             return law != null
                 ? Lawbook.ClampDays(law.days) * 60000
-                : Lawbook.DefaultDays(c?.severity ?? LawSeverity.JailTime) * 60000;
+                : Lawbook.DefaultDays(c?.severity ?? LawSeverity.Moderate) * 60000;
         }
 
         /// <summary>
