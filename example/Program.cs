@@ -34,7 +34,17 @@ PrintWindow();
 static void PrintWindow()
 {
     var window = Find.WindowStack.Windows.LastOrDefault();
-    foreach (var row in Ui.Frame().Where(e => e.window == window && !e.text.NullOrEmpty())
-                 .GroupBy(e => Math.Round(e.rect.y / 4f)).OrderBy(g => g.Key))
-        Console.WriteLine("  " + string.Join(" | ", row.OrderBy(e => e.rect.x).Select(e => e.text)));
+    var line = new System.Collections.Generic.List<DrawnElement>();
+    foreach (var e in Ui.Frame().Where(e => e.window == window && !e.text.NullOrEmpty()).OrderBy(e => e.rect.center.y))
+    {
+        if (line.Count > 0 && e.rect.center.y - line[0].rect.center.y > 12f) Flush();
+        line.Add(e);
+    }
+    Flush();
+
+    void Flush()
+    {
+        if (line.Count > 0) Console.WriteLine("  " + string.Join(" | ", line.OrderBy(e => e.rect.x).Select(e => e.text)));
+        line.Clear();
+    }
 }

@@ -93,6 +93,6 @@ namespace UnityEngine
 
         /// <summary>Records the texture as drawn in the current frame.</summary>
         public static void DrawTexture(Rect position, Texture image) =>
-            Verse.Widgets.Record("texture", image?.name, position);
+            Verse.Widgets.Record("texture", null, position).tag = image?.name;
     }
 }

@@ -88,7 +88,7 @@ namespace Host
             foreach (var pack in Mods)
                 foreach (var file in DefFiles(Path.Combine(pack.RootDir, "Languages", "English", "Keyed")))
                     foreach (var e in XDocument.Load(file).Root.Elements())
-                        LanguageDatabase.Keyed[e.Name.LocalName] = e.Value;
+                        LanguageDatabase.Keyed[e.Name.LocalName] = e.Value.Replace("\\n", "\n");
 
             BindDefOfs();
 

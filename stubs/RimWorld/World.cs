@@ -667,6 +667,7 @@ namespace RimWorld
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static void Notify_BillDone(Pawn billDoer, List<Thing> products)
         {
+            if (billDoer.CurJob?.RecipeDef?.IsSurgery == true) billDoer.records.Increment(RecordDefOf.OperationsPerformed);
             foreach (var t in products)
             {
                 var d = t.def;

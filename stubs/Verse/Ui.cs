@@ -229,7 +229,7 @@ namespace Verse
                 val = (T)Convert.ChangeType(d, typeof(T), CultureInfo.InvariantCulture);
         }
 
-        public static void DefIcon(Rect rect, Def def, ThingDef stuff = null, float scale = 1f) => Record("icon", def?.defName, rect);
+        public static void DefIcon(Rect rect, Def def, ThingDef stuff = null, float scale = 1f) => Record("icon", null, rect).tag = def;
         public static void DrawHighlightIfMouseover(Rect rect) { if (Mouse.IsOver(rect)) Record("highlight", null, rect); }
         public static void DrawHighlightSelected(Rect rect) => Record("selected", null, rect);
         public static void DrawLightHighlight(Rect rect) => Record("lightHighlight", null, rect);
