@@ -146,7 +146,7 @@ namespace Verse
         private static bool Overlaps(Rect a, Rect b) => a.x < b.xMax && b.x < a.xMax && a.y < b.yMax && b.y < a.yMax;
 
         /// <summary>True for the first interactive widget whose rect holds this frame's click.</summary>
-        private static bool TakeClick(DrawnElement e)
+        internal static bool TakeClick(DrawnElement e)
         {
             if (!click.HasValue || clickWindow != drawingWindow || !e.rect.Contains(click.Value)) return false;
             if (clip.HasValue && !clip.Value.Contains(click.Value)) return false;
@@ -513,7 +513,7 @@ namespace Verse
                 var t = tabs[i];
                 var e = Widgets.Record("tab", t.label, new Rect(baseRect.x + i * w, baseRect.y - TabHeight, w, TabHeight), true);
                 e.tag = t.selected;
-                if (Widgets.ButtonInvisible(new Rect(baseRect.x + i * w, baseRect.y - TabHeight, w, TabHeight)))
+                if (Widgets.TakeClick(e))
                 {
                     clicked = t;
                     t.clickedAction?.Invoke();
