@@ -550,10 +550,20 @@ namespace Verse.AI
         public override bool ForceHostileTo(Thing t) => t == target;
     }
 
+    /// <summary>A binge on the def's drug category; its chemical is that of the nearest such drug on the map.</summary>
     public class MentalState_BingingDrug : MentalState
     {
         public ChemicalDef chemical;
         public DrugCategory drugCategory = DrugCategory.Any;
+
+        public override void PostStart(string reason)
+        {
+            drugCategory = def.drugCategory;
+            var drug = pawn.Map?.spawnedThings
+                .Where(t => t.def.IsDrug && (drugCategory == DrugCategory.Any || t.def.ingestible.drugCategory == drugCategory))
+                .OrderBy(t => (t.Position - pawn.Position).LengthHorizontalSquared).FirstOrDefault();
+            chemical = drug?.def.GetCompProperties<CompProperties_Drug>()?.chemical;
+        }
     }
 }
 
@@ -597,6 +607,12 @@ namespace Verse.AI
         public Corpse corpse;
         public bool alreadyHauledCorpse;
 
+        public override void PostStart(string reason) => corpse = NearestCorpse();
+
+        private Corpse NearestCorpse() =>
+            pawn.Map?.spawnedThings.SelectMany(t => t is Corpse c ? new[] { c } : t is RimWorld.Building_Grave g && g.Corpse != null ? new[] { g.Corpse } : new Corpse[0])
+                .OrderBy(c => (PositionHeld(c) - pawn.Position).LengthHorizontalSquared).FirstOrDefault();
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override void MentalStateTick()
         {
@@ -617,9 +633,7 @@ namespace Verse.AI
                 else PawnMover.StepToward(pawn, dest);
                 return;
             }
-            if (corpse == null || corpse.Destroyed || corpse.MapHeld != map)
-                corpse = map.spawnedThings.SelectMany(t => t is Corpse c ? new[] { c } : t is RimWorld.Building_Grave g && g.Corpse != null ? new[] { g.Corpse } : new Corpse[0])
-                    .OrderBy(c => (PositionHeld(c) - pawn.Position).LengthHorizontalSquared).FirstOrDefault();
+            if (corpse == null || corpse.Destroyed || corpse.MapHeld != map) corpse = NearestCorpse();
             if (corpse == null) return;
             var at = PositionHeld(corpse);
             if (pawn.Position.AdjacentTo8WayOrInside(at)) pawn.carryTracker.TryStartCarry(corpse);

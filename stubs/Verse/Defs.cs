@@ -273,6 +273,8 @@ namespace Verse
         public Type stateClass = typeof(Verse.AI.MentalState);
         public ThoughtDef moodRecoveryThought;
         public bool category_Aggro;
+        /// <summary>The drugs a binge of this state goes for.</summary>
+        public DrugCategory drugCategory = DrugCategory.Any;
         /// <summary>Ticks the state lasts at most.</summary>
         public int maxTicksBeforeRecovery = 10000;
         public bool IsAggro => category_Aggro;
