@@ -171,9 +171,10 @@ public static class CaseFiler
             breakCase = Open(drug, drugAct, LawStage.DidIt);
             breakCase.breakState = state.def.defName;
             breakCase.breakStartTick = startTick;
-            // Open counts the act as 1 for DidIt; it is reset so the increment below counts this
-            // act once.
+            // Open counts the act as 1 for DidIt and sets its DidIt law; both are reset so the
+            // increment below counts this act once and the law is chosen and queued below.
             breakCase.count = 0;
+            breakCase.didItLawId = -1;
         }
 
         breakCase.count++;

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Host;
 using Verse;
 using Xunit;
@@ -16,7 +18,11 @@ namespace SyviTo.Tests
         {
             Loader.ConfigFolder = Path.Combine(Path.GetTempPath(), "syvito-tests-" + Environment.ProcessId);
             Loader.Load(Path.Combine(AppContext.BaseDirectory, "Mods", "SyviTo"), typeof(SyviToMod).Assembly);
+            StartupLog = Log.Entries.ToList();
         }
+
+        /// <summary>What the log held once the mod had loaded.</summary>
+        public static readonly List<LogEntry> StartupLog;
 
         public static void EnsureLoaded() { }
 

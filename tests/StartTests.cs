@@ -15,8 +15,8 @@ namespace SyviTo.Tests
 
             Assert.Equal(16, SyviToStartup.Applied);
             Assert.Empty(SyviToStartup.FailedPatches);
-            Assert.Contains(Log.Entries, e => e.text == "[SyviTo] 16 patches applied");
-            Assert.DoesNotContain(Log.Entries, e => e.kind != LogKind.Message);
+            Assert.Contains(TestGame.StartupLog, e => e.text == "[SyviTo] 16 patches applied");
+            Assert.DoesNotContain(TestGame.StartupLog, e => e.kind != LogKind.Message);
             foreach (var defOf in new[] { typeof(SyviToDefOf), typeof(SyviToActDefOf) })
                 foreach (var f in defOf.GetFields(BindingFlags.Public | BindingFlags.Static))
                     Assert.True(f.GetValue(null) != null, defOf.Name + "." + f.Name + " is not bound");

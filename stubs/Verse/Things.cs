@@ -272,6 +272,13 @@ namespace Verse
 
         IThingHolder IThingHolder.ParentHolder => ParentHolder;
         public ThingOwner GetDirectlyHeldThings() => innerContainer;
+
+        /// <summary>A destroyed corpse lets its pawn go: he is then gone, unless the world keeps him.</summary>
+        public override void Destroy()
+        {
+            base.Destroy();
+            if (InnerPawn is Pawn p) innerContainer.Remove(p);
+        }
     }
 
     // ---- damage ----
