@@ -31,6 +31,7 @@ namespace SyviTo.Tests
         {
             LawsTestHooks.Reset();
             SyviToMod.S.Reset();
+            RimWorld.ModsConfig.IdeologyActive = RimWorld.ModsConfig.BiotechActive = false;
             return World.NewGame(setup);
         }
     }

@@ -9,13 +9,15 @@ namespace SyviTo.Tests
     /// <summary>The Laws tab as the player sees it: its rows, and clicks inside one row.</summary>
     public static class Screen
     {
-        public static MainTabWindow_Laws OpenLaws()
+        /// <summary>The Laws tab, on its page (the page stays as the player last left it).</summary>
+        public static MainTabWindow_Laws OpenLaws(string page = "SyviTo_TabLawbook")
         {
             if (!(Find.WindowStack.WindowOfType<MainTabWindow_Laws>() is { } w))
             {
                 Ui.OpenMainTab("Laws");
                 w = Find.WindowStack.WindowOfType<MainTabWindow_Laws>();
             }
+            Ui.Click(T(page), "tab");
             return w;
         }
 

@@ -26,7 +26,7 @@ namespace SyviTo.Tests
             Assert.True(Compat.IsActive("solvitro.laws"));
             Assert.False(Compat.IsActive("someone.else"));
 
-            Assert.True(Ui.OpenMainTab("Laws"));
+            Assert.NotNull(Screen.OpenLaws());
             Assert.Contains("SyviTo_EmptyBook".Translate().ToString(), Ui.Texts());
             Assert.True(Ui.Click("Starter lawbook"));
             var texts = Ui.Texts();

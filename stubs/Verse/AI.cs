@@ -236,6 +236,7 @@ namespace Verse.AI
         public Job job;
         private List<Toil> toils = new List<Toil>();
         private readonly List<Func<JobCondition>> globalFailConditions = new List<Func<JobCondition>>();
+        private readonly List<Action<JobCondition>> finishActions = new List<Action<JobCondition>>();
         private int curToilIndex = -1;
         private int ticksLeftThisToil;
         public bool ended;
@@ -244,6 +245,7 @@ namespace Verse.AI
         public Toil CurToil => curToilIndex >= 0 && curToilIndex < toils.Count ? toils[curToilIndex] : null;
         public Pawn GetActor() => pawn;
         public void AddEndCondition(Func<JobCondition> c) => globalFailConditions.Add(c);
+        public void AddFinishAction(Action<JobCondition> a) => finishActions.Add(a);
 
         public abstract bool TryMakePreToilReservations(bool errorOnFailed);
         protected abstract IEnumerable<Toil> MakeNewToils();
@@ -309,6 +311,7 @@ namespace Verse.AI
         {
             ended = true;
             endCondition = condition;
+            foreach (var a in finishActions) a(condition);
         }
     }
 

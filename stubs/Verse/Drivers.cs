@@ -97,8 +97,8 @@ namespace Verse.AI
     }
 
     /// <summary>
-    /// Arrest and Capture: reaches the pawn in target A, carries him to the bed in target B, lays him
-    /// there and makes him a prisoner of the colony in that bed.
+    /// Arrest and Capture: reaches the pawn in target A, takes the bed in target B for him (his own
+    /// bed goes) and carries him there, lays him in it and makes him a prisoner of the colony.
     /// </summary>
     public class JobDriver_TakeToBed : JobDriver
     {
@@ -110,6 +110,8 @@ namespace Verse.AI
 
         protected override IEnumerable<Toil> MakeNewToils()
         {
+            // Called off on the way, the takee is put down where the carrier stands.
+            AddFinishAction(c => { if (pawn.carryTracker.CarriedThing == Takee) pawn.carryTracker.DropCarriedThing(); });
             this.FailOn(() => Takee == null || Takee.Dead || Bed == null || Bed.Destroyed || !Bed.Spawned);
             this.FailOn(() => pawn.carryTracker.CarriedThing != Takee && (!Takee.Spawned || Takee.Map != pawn.Map));
             yield return Toils_Goto.GotoThing(TargetIndex.A);
@@ -119,6 +121,7 @@ namespace Verse.AI
                 {
                     Takee.jobs.StopAll();
                     Takee.Map.reservationManager.ReleaseAllClaimedBy(Takee);
+                    Takee.ownership.ClaimBedIfNonMedical(Bed);
                     pawn.carryTracker.TryStartCarry(Takee);
                 }
             };
@@ -129,8 +132,6 @@ namespace Verse.AI
                 {
                     pawn.carryTracker.DropCarriedThing();
                     Takee.Position = Bed.Position;
-                    Takee.ownership.UnclaimBed();
-                    Takee.ownership.ClaimBedIfNonMedical(Bed);
                     Takee.guest.CapturedBy(Faction.OfPlayer, pawn);
                 }
             };
