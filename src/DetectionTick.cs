@@ -18,9 +18,9 @@ public static class Patch_MentalStateHandler_TryStartMentalState
     public static void Prefix(Pawn ___pawn, Pawn otherPawn, out bool __state)
     {
         __state = false;
-        // Only checked when otherPawn is the pawn itself; breaks aimed at another pawn are never
-        // filed.
-        if (!Watch.Break || otherPawn == null || otherPawn != ___pawn)
+        // Breaks aimed at another pawn are never filed, so they are not checked; a break with no
+        // other pawn, or with the pawn itself, is.
+        if (!Watch.Break || (otherPawn != null && otherPawn != ___pawn))
         {
             return;
         }

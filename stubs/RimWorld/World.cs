@@ -198,7 +198,11 @@ namespace RimWorld
             ownedBed = null;
         }
 
-        public void ExposeData() => Scribe_References.Look(ref ownedBed, "ownedBed");
+        public void ExposeData()
+        {
+            Scribe_References.Look(ref ownedBed, "ownedBed");
+            if (Scribe.mode == LoadSaveMode.PostLoadInit && ownedBed != null && !ownedBed.owners.Contains(pawn)) ownedBed.owners.Add(pawn);
+        }
     }
 
     public class Pawn_WorkSettings : IExposable
@@ -367,6 +371,14 @@ namespace RimWorld
         public Building_Grave() { innerContainer = new ThingOwner(this); }
         public Corpse Corpse => innerContainer.Count > 0 ? innerContainer[0] as Corpse : null;
         IThingHolder IThingHolder.ParentHolder => null;
+
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            var corpse = Corpse;
+            Scribe_Deep.Look(ref corpse, "corpse");
+            if (Scribe.mode == LoadSaveMode.LoadingVars && corpse != null) innerContainer.TryAdd(corpse);
+        }
         public ThingOwner GetDirectlyHeldThings() => innerContainer;
     }
 

@@ -489,10 +489,11 @@ namespace Verse.AI
         {
             Scribe_Defs.Look(ref def, "def");
             Scribe_Values.Look(ref age, "age");
+            Scribe_Values.Look(ref causedByMood, "causedByMood");
         }
     }
 
-    public class MentalStateHandler
+    public class MentalStateHandler : IExposable
     {
         private Pawn pawn;
         private MentalState curStateInt;
@@ -523,6 +524,12 @@ namespace Verse.AI
         }
 
         public void ClearMentalStateDirect() => curStateInt = null;
+
+        public void ExposeData()
+        {
+            Scribe_Deep.Look(ref curStateInt, "curState");
+            if (Scribe.mode == LoadSaveMode.LoadingVars && curStateInt != null) curStateInt.pawn = pawn;
+        }
 
         public void MentalStateHandlerTick()
         {
@@ -558,6 +565,13 @@ namespace Verse.AI
     {
         public ChemicalDef chemical;
         public DrugCategory drugCategory = DrugCategory.Any;
+
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            Scribe_Defs.Look(ref chemical, "chemical");
+            Scribe_Values.Look(ref drugCategory, "drugCategory", DrugCategory.Any);
+        }
 
         public override void PostStart(string reason)
         {
@@ -611,6 +625,13 @@ namespace Verse.AI
         public bool alreadyHauledCorpse;
 
         public override void PostStart(string reason) => corpse = NearestCorpse();
+
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            Scribe_References.Look(ref corpse, "corpse");
+            Scribe_Values.Look(ref alreadyHauledCorpse, "alreadyHauledCorpse");
+        }
 
         private Corpse NearestCorpse() =>
             pawn.Map?.spawnedThings.SelectMany(t => t is Corpse c ? new[] { c } : t is RimWorld.Building_Grave g && g.Corpse != null ? new[] { g.Corpse } : new Corpse[0])

@@ -120,7 +120,7 @@ namespace Verse
     }
 
     /// <summary>A room the host declares: its cells, its role and its stat values.</summary>
-    public class Room
+    public class Room : IExposable
     {
         public Map map;
         public List<IntVec3> cells = new List<IntVec3>();
@@ -136,6 +136,14 @@ namespace Verse
 
         /// <summary>Outlines the room: the stand-in notes the frame it was asked in.</summary>
         public void DrawFieldEdges() => drawnEdgesFrame = Widgets.Frame;
+
+        public void ExposeData()
+        {
+            Scribe_Collections.Look(ref cells, "cells", LookMode.Value);
+            Scribe_Defs.Look(ref role, "role");
+            Scribe_Values.Look(ref properRoom, "properRoom", true);
+            Scribe_Collections.Look(ref stats, "stats", LookMode.Def, LookMode.Value);
+        }
     }
 
     public class MapPawns
@@ -181,6 +189,7 @@ namespace Verse
             if (Scribe.mode == LoadSaveMode.Saving) savedThings = spawnedThings.ToList();
             Scribe_Collections.Look(ref savedThings, "things", LookMode.Deep);
             Scribe_Collections.Look(ref rooms, "rooms", LookMode.Deep);
+            if (Scribe.mode == LoadSaveMode.LoadingVars) foreach (var r in rooms ??= new List<Room>()) r.map = this;
             if (Scribe.mode == LoadSaveMode.ResolvingCrossRefs && savedThings != null)
             {
                 // The loaded things go back onto this map as a respawn after load.

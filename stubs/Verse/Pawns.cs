@@ -164,6 +164,7 @@ namespace Verse
             Scribe_Deep.Look(ref workSettings, "workSettings", this);
             Scribe_Deep.Look(ref health, "health", this);
             Scribe_Deep.Look(ref jobs, "jobs", this);
+            Scribe_Deep.Look(ref mindState.mentalStateHandler, "mentalState", this);
         }
     }
 

@@ -188,6 +188,8 @@ namespace Verse
             Scribe_Values.Look(ref stackCount, "stackCount", 1);
             Scribe_Values.Look(ref HitPoints, "hitPoints", 100);
             Scribe_References.Look(ref factionInt, "faction");
+            Scribe_Values.Look(ref destroyed, "destroyed");
+            Scribe_Values.Look(ref discarded, "discarded");
             if (Scribe.mode == LoadSaveMode.LoadingVars && thingIDNumber >= nextId) nextId = thingIDNumber + 1;
         }
 
@@ -272,6 +274,14 @@ namespace Verse
 
         IThingHolder IThingHolder.ParentHolder => ParentHolder;
         public ThingOwner GetDirectlyHeldThings() => innerContainer;
+
+        public override void ExposeData()
+        {
+            base.ExposeData();
+            var inner = InnerPawn;
+            Scribe_Deep.Look(ref inner, "innerPawn");
+            if (Scribe.mode == LoadSaveMode.LoadingVars) InnerPawn = inner;
+        }
 
         /// <summary>A destroyed corpse lets its pawn go: he is then gone, unless the world keeps him.</summary>
         public override void Destroy()
