@@ -164,7 +164,6 @@ namespace RimWorld
         public Pawn_GuiltTracker(Pawn pawn) { this.pawn = pawn; }
 
         public int TicksUntilInnocent => Math.Max(0, guiltyUntilTick - (Find.TickManager?.TicksGame ?? 0));
-        public bool IsGuilty => TicksUntilInnocent > 0;
 
         public void Notify_Guilty(int durationTicks = 60000) =>
             guiltyUntilTick = (Find.TickManager?.TicksGame ?? 0) + durationTicks;
@@ -213,7 +212,6 @@ namespace RimWorld
         public Pawn_WorkSettings(Pawn pawn) { this.pawn = pawn; }
 
         public bool EverWork => everWork;
-        public void DisableAll() => everWork = false;
         public void SetPriority(WorkTypeDef w, int priority) => priorities[w] = priority;
         public int GetPriority(WorkTypeDef w) => priorities.TryGetValue(w, out var p) ? p : 0;
         public bool WorkIsActive(WorkTypeDef w) => GetPriority(w) > 0;
@@ -436,7 +434,6 @@ namespace RimWorld
     {
         public const string Doer = "DOER";
         public const string Victim = "VICTIM";
-        public const string Subject = "SUBJECT";
     }
 
     public static class NamedArgumentUtility

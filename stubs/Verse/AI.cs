@@ -378,7 +378,6 @@ namespace Verse.AI
         public int maxPawns;
         public Pawn Claimant => claimant;
         public LocalTargetInfo Target => target;
-        public int MaxPawns => maxPawns;
     }
 
     public class ReservationManager
@@ -501,7 +500,6 @@ namespace Verse.AI
         public MentalStateHandler(Pawn pawn) { this.pawn = pawn; }
 
         public MentalState CurState => curStateInt;
-        public MentalStateDef CurStateDef => curStateInt?.def;
         public bool InMentalState => curStateInt != null;
 
         /// <summary>Makes the state of stateDef.stateClass for the pawn; a dead, downed or raving pawn refuses.</summary>

@@ -44,8 +44,6 @@ namespace Verse
         private static readonly Dictionary<string, T> byName = new Dictionary<string, T>();
 
         public static List<T> AllDefsListForReading => defs;
-        public static IEnumerable<T> AllDefs => defs;
-        public static int DefCount => defs.Count;
 
         public static void Add(T def)
         {
@@ -87,8 +85,6 @@ namespace Verse
 
     public class BuildingProperties
     {
-        public bool isSittable;
-        public int bed_maxBodySize = 1;
     }
 
     public class ThingDef : Def
@@ -110,8 +106,6 @@ namespace Verse
         public float nutrition;
         /// <summary>The stand-in's own: sleeping slots of a bed.</summary>
         public int sleepingSlots = 1;
-        public bool useHitPoints = true;
-        public int maxHitPoints = 100;
 
         public bool IsCorpse => thingClass != null && typeof(Corpse).IsAssignableFrom(thingClass);
         public bool IsDrug => ingestible != null && ingestible.drugCategory != DrugCategory.None;
@@ -123,7 +117,6 @@ namespace Verse
         public bool IsApparel => isApparel;
         public bool IsWeapon => weaponTags != null && weaponTags.Count > 0;
         public bool Minifiable => minifiedDef != null;
-        public bool IsBed => thingClass != null && typeof(Building_Bed).IsAssignableFrom(thingClass);
 
         public bool HasComp(Type compClass)
         {

@@ -81,7 +81,6 @@ namespace Verse
     {
         private int ticksGame;
         public int TicksGame => ticksGame;
-        public int TicksAbs => ticksGame + GenDate.GameStartTicksAbs;
 
         /// <summary>One tick: the spawned pawns, then every game component.</summary>
         public void DoSingleTick()
@@ -106,7 +105,6 @@ namespace Verse
         public static Game Game => Current.Game;
         public static TickManager TickManager => Current.Game?.tickManager;
         public static Map CurrentMap => Current.Game?.CurrentMap;
-        public static List<Map> Maps => Current.Game?.maps;
         public static FactionManager FactionManager => Current.Game?.factionManager;
         public static HistoryEventsManager HistoryEventsManager => Current.Game?.historyEventsManager;
         public static WorldPawns WorldPawns => Current.Game?.worldPawns;
@@ -152,8 +150,6 @@ namespace Verse
         public MapPawns(Map map) { this.map = map; }
         public IEnumerable<Pawn> AllPawnsSpawned => map.spawnedThings.OfType<Pawn>();
         public List<Pawn> FreeColonistsSpawned => AllPawnsSpawned.Where(p => p.IsFreeColonist).ToList();
-        public List<Pawn> PrisonersOfColonySpawned => AllPawnsSpawned.Where(p => p.IsPrisonerOfColony).ToList();
-        public List<Pawn> SpawnedPawnsInFaction(Faction f) => AllPawnsSpawned.Where(p => p.Faction == f).ToList();
     }
 
     public class Map : IExposable, ILoadReferenceable
@@ -173,7 +169,6 @@ namespace Verse
             reservationManager = new ReservationManager(this);
         }
 
-        public IEnumerable<Thing> AllThings => spawnedThings;
         public List<Thing> ThingsAt(IntVec3 c) => spawnedThings.Where(t => t.Position == c).ToList();
         public Room RoomAt(IntVec3 c) => rooms.FirstOrDefault(r => r.ContainsCell(c));
         public bool InBounds(IntVec3 c) => c.x >= 0 && c.z >= 0 && c.x < Size.x && c.z < Size.z;

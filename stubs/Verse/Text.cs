@@ -19,21 +19,10 @@ namespace Verse
     public static class Log
     {
         public static readonly List<LogEntry> Entries = new List<LogEntry>();
-        private static readonly HashSet<int> onceKeys = new HashSet<int>();
 
         public static void Message(string text) => Add(LogKind.Message, text);
         public static void Warning(string text) => Add(LogKind.Warning, text);
         public static void Error(string text) => Add(LogKind.Error, text);
-
-        public static void ErrorOnce(string text, int key)
-        {
-            if (onceKeys.Add(key)) Error(text);
-        }
-
-        public static void WarningOnce(string text, int key)
-        {
-            if (onceKeys.Add(key)) Warning(text);
-        }
 
         private static void Add(LogKind kind, string text)
         {

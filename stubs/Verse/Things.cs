@@ -93,8 +93,6 @@ namespace Verse
             thingIDNumber = nextId++;
         }
 
-        public static void ResetIds() => nextId = 1;
-
         public string ThingID => (def?.defName ?? "Thing") + thingIDNumber;
         public IntVec3 Position { get => position; set => position = value; }
         public Map Map => spawned ? map : null;
@@ -321,9 +319,6 @@ namespace Verse
         public DamageDef Def => def;
         public float Amount => amount;
         public BodyPartRecord HitPart => hitPart;
-        public Thing Instigator => instigator;
-        public bool AllowDamagePropagation => allowDamagePropagation;
-        public bool IgnoreArmor => ignoreArmor;
         public void SetAmount(float a) => amount = a;
         public void SetAllowDamagePropagation(bool v) => allowDamagePropagation = v;
         public void SetIgnoreArmor(bool v) => ignoreArmor = v;
@@ -377,7 +372,6 @@ namespace Verse
         public LookTargets(Thing t) { if (t != null) targets.Add(t); }
         public static LookTargets Invalid => new LookTargets();
         public bool IsValid => targets.Count > 0;
-        public Thing PrimaryThing => targets.Count > 0 ? targets[0].Thing : null;
     }
 
     public class TargetingParameters

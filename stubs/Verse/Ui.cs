@@ -21,7 +21,6 @@ namespace Verse
         public static float CharWidth => Font switch { GameFont.Tiny => 5f, GameFont.Medium => 10f, _ => 7f };
         public static float LineHeight => Font switch { GameFont.Tiny => 16f, GameFont.Medium => 30f, _ => 22f };
         public static float CalcWidth(string s) => (s?.Length ?? 0) * CharWidth;
-        public static Vector2 CalcSize(string s) => new Vector2(CalcWidth(s), LineHeight);
     }
 
     /// <summary>Sets the font, anchor and colour for a block and puts them back after it.</summary>
@@ -103,7 +102,6 @@ namespace Verse
         internal static float sliderValue;
 
         public static readonly Texture2D CheckboxOnTex = new Texture2D("UI/Widgets/CheckOn");
-        public static readonly Texture2D CheckboxOffTex = new Texture2D("UI/Widgets/CheckOff");
 
         internal static void BeginFrame()
         {
@@ -279,14 +277,6 @@ namespace Verse
             Find.WindowStack.Add(new FloatMenu(options));
             dropdownOpened?.Invoke();
         }
-    }
-
-    public static class GUIUtility { }
-
-    public struct TipSignal
-    {
-        public Func<string> textGetter;
-        public int uniqueId;
     }
 
     public static class TooltipHandler
@@ -560,7 +550,6 @@ namespace Verse
         public bool maxOneColumn;
         private Rect rect;
         private float curY;
-        public float ColumnWidth => rect.width;
 
         public void Begin(Rect rect)
         {
@@ -802,7 +791,6 @@ namespace RimWorld
         public readonly List<object> selected = new List<object>();
         public object SingleSelectedObject => selected.Count == 1 ? selected[0] : null;
         public Thing SingleSelectedThing => SingleSelectedObject as Thing;
-        public bool IsSelected(object o) => selected.Contains(o);
         public void ClearSelection() => selected.Clear();
         public void Select(object o) { if (o != null && !selected.Contains(o)) selected.Add(o); }
     }
@@ -820,7 +808,6 @@ namespace RimWorld
         private TargetingParameters targetParams;
         private Action<LocalTargetInfo> action;
         public bool IsTargeting => action != null;
-        public TargetingParameters Parameters => targetParams;
 
         public void BeginTargeting(TargetingParameters targetParams, Action<LocalTargetInfo> action, Pawn caster = null,
             Action actionWhenFinished = null, Texture2D mouseAttachment = null)
