@@ -514,6 +514,7 @@ namespace Verse.AI
             state.def = stateDef;
             state.causedByMood = causedByMood;
             if (state is MentalState_SocialFighting fight) fight.otherPawn = otherPawn;
+            if (state is MentalState_MurderousRage rage) rage.target = otherPawn;
             curStateInt = state;
             pawn.drafted = false;
             pawn.jobs.StopAll();
