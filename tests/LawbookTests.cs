@@ -27,3 +27,35 @@ namespace SyviTo.Tests
         }
     }
 }
+
+namespace SyviTo.Tests
+{
+    using System.Linq;
+    using Host;
+    using Verse.AI;
+    using static SyviTo.Tests.Acts;
+
+    public class BestRowTests
+    {
+        [Fact]
+        public void TheMostSpecificEnabledLawBooksAnEatenDrug()
+        {
+            Thing yayo = null, joint = null, beer = null;
+            Start(map =>
+            {
+                yayo = Item<Thing>("Yayo", new IntVec3(5, 0, 8));
+                joint = Item<Thing>("SmokeleafJoint", new IntVec3(6, 0, 8));
+                beer = Item<Thing>("Beer", new IntVec3(7, 0, 8));
+            });
+            AddLaw("Ate/@anyDrug");
+            AddLaw("Ate/@hardDrugs");
+            AddLaw("Ate/Yayo");
+            AddLaw("Ate/Beer").enabled = false;
+            Lawbook.Move(Lawbook.Laws.Last(), 0);
+            DoJob(Ada, JobMaker.MakeJob(JobDefOf.Ingest, yayo));
+            DoJob(Bram, JobMaker.MakeJob(JobDefOf.Ingest, joint));
+            DoJob(Cleo, JobMaker.MakeJob(JobDefOf.Ingest, beer));
+            Assert.Equal(new[] { "Ate/Yayo", "Ate/@anyDrug", "Ate/@anyDrug" }, Cases.Select(c => c.actKey));
+        }
+    }
+}
