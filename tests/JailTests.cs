@@ -57,6 +57,21 @@ namespace SyviTo.Tests
         }
 
         [Fact]
+        public void ABedAnotherPawnReservedIsTakenOnlyWhenNoFreeOneIsLeft()
+        {
+            StartWithBeds();
+            AddLaw("Interaction/Insult", punishment: "Jail", days: 2);
+            Cleo.Reserve(near, JobMaker.MakeJob(JobDefOf.Wait));
+            Bram.interactions.TryInteractWith(Cleo, InteractionDefOf.Insult);
+            World.Tick();
+            Assert.Equal(far, Ada.CurJob.targetB.Thing);
+            Ada.jobs.EndCurrentJob(JobCondition.InterruptForced);
+            Cleo.Reserve(far, JobMaker.MakeJob(JobDefOf.Wait));
+            World.Tick(Enforcement.SweepInterval);
+            Assert.Equal("SyviTo_Wait_Reserved", Cases.Single().waitReason);
+        }
+
+        [Fact]
         public void ADownedOffenderIsCapturedAndSubdueThenJailBeatsHimDownFirst()
         {
             Building stool = null;
