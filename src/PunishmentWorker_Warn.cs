@@ -7,9 +7,9 @@ public class PunishmentWorker_Warn : PunishmentWorker
 {
     public override void Start(LawCase c, Law law, LawStage stage)
     {
-        // An activePunishment other than this one means another punishment is running, which takes
-        // precedence over closing.
-        if (c == null || c.IsClosed || (!string.IsNullOrEmpty(c.activePunishment) && c.activePunishment != def.defName))
+        // A non-empty activePunishment means another punishment is running, which takes precedence
+        // over closing.
+        if (c == null || c.IsClosed || !string.IsNullOrEmpty(c.activePunishment))
         {
             return;
         }
