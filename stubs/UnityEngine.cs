@@ -14,12 +14,6 @@ namespace UnityEngine
         public override string ToString() => "(" + x + ", " + y + ")";
     }
 
-    public struct Vector3
-    {
-        public float x, y, z;
-        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    }
-
     public struct Rect
     {
         public float x, y, width, height;
@@ -78,7 +72,6 @@ namespace UnityEngine
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int CeilToInt(float f) => (int)Math.Ceiling(f);
-        public static float Abs(float f) => Math.Abs(f);
     }
 
     public static class Time

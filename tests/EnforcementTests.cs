@@ -95,6 +95,7 @@ namespace SyviTo.Tests
             AddLaw("Break/Tantrum", LawStage.Planning, null, "Flog");
             Break(Ada, "Tantrum");
             Break(Bram, "Tantrum");
+            Break(Cleo, "Tantrum");
             World.Tick();
             Assert.All(Cases, c => Assert.False(c.IsClosed));
             Assert.Contains(Log.Entries, e => e.text.Contains("names the punishment Flog, which isn't loaded"));
@@ -102,8 +103,9 @@ namespace SyviTo.Tests
             Ada.Kill();
             Ada.Corpse.Destroy();
             Bram.MentalState.RecoverFromState();
+            Cleo.Discard();
             World.Tick(Enforcement.SweepInterval);
-            Assert.Equal(new[] { "OffenderGone", "BreakEnded" }, Cases.Select(c => c.outcome));
+            Assert.Equal(new[] { "OffenderGone", "BreakEnded", "OffenderGone" }, Cases.Select(c => c.outcome));
         }
 
         [Fact]

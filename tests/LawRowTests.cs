@@ -122,7 +122,9 @@ namespace SyviTo.Tests
             ClickInRow(Insult - 1, "imageButton", T("SyviTo_DeleteLaw"));
             var box = Assert.IsType<Dialog_MessageBox>(Top);
             Assert.Equal(T("SyviTo_DeleteConfirm", "Interaction: Insult", 1), box.text);
-            Assert.Equal(6, Lawbook.Laws.Count);
+            Assert.True(Ui.Cancel());
+            Assert.Equal((6, CaseStatus.Open), (Lawbook.Laws.Count, c.status));
+            ClickInRow(Insult - 1, "imageButton", T("SyviTo_DeleteLaw"));
             Assert.True(Ui.Confirm());
             Assert.Equal(5, Lawbook.Laws.Count);
             Assert.Equal((CaseStatus.Closed, "Repealed"), (c.status, c.outcome));

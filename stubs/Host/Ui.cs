@@ -127,8 +127,6 @@ namespace Host
             return true;
         }
 
-        public static string Tooltip(string text, string kind = null) => Find(text, kind)?.Tooltip;
-
         public static bool OpenMainTab(string label) => Click(label, "button");
 
         public static void Close(Window w) => Verse.Find.WindowStack.TryRemove(w);

@@ -139,7 +139,7 @@ namespace RimWorld
     [DefOf] public static class MentalStateDefOf { public static MentalStateDef SocialFighting; }
     [DefOf] public static class RecordDefOf { public static RecordDef MealsCooked; public static RecordDef NutritionEaten; public static RecordDef OperationsPerformed; public static RecordDef ThingsCrafted; }
     [DefOf] public static class JobDefOf { public static JobDef Arrest; public static JobDef Capture; public static JobDef DoBill; public static JobDef Flee; public static JobDef FleeAndCower; public static JobDef FleeAndCowerShort; public static JobDef Ingest; public static JobDef UseItem; public static JobDef Wait; }
-    [DefOf] public static class ThingDefOf { public static ThingDef PartySpot; public static ThingDef RitualSpot; public static ThingDef Lectern; public static ThingDef Human; }
+    [DefOf] public static class ThingDefOf { public static ThingDef PartySpot; public static ThingDef RitualSpot; public static ThingDef Lectern; }
     [DefOf] public static class LetterDefOf { public static LetterDef NeutralEvent; public static LetterDef NegativeEvent; }
     [DefOf] public static class MessageTypeDefOf { public static MessageTypeDef NeutralEvent; public static MessageTypeDef RejectInput; public static MessageTypeDef SilentInput; }
     [DefOf] public static class PrisonerInteractionModeDefOf { public static PrisonerInteractionModeDef MaintainOnly; public static PrisonerInteractionModeDef Release; public static PrisonerInteractionModeDef NoInteraction; }

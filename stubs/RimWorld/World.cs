@@ -69,26 +69,17 @@ namespace RimWorld
     {
         public const int TicksPerHour = 2500;
         public const int TicksPerDay = 60000;
-        public const int DaysPerQuadrum = 15;
         public const int DaysPerYear = 60;
         public const int GameStartTicksAbs = 0;
-        private static readonly string[] Quadrums = { "Aprimay", "Jugust", "Septober", "Decembary" };
 
         public static int TickGameToAbs(int gameTicks) => gameTicks + GameStartTicksAbs;
 
-        /// <summary>The date at a place: the longitude moves the hour, 15 degrees an hour.</summary>
+        /// <summary>"Day 3 of year 1" at a place: the longitude moves the hour, 15 degrees an hour.</summary>
         public static string DateFullStringAt(long absTicks, Vector2 location)
         {
-            long ticks = absTicks + (long)(location.x / 15f * TicksPerHour);
-            long days = ticks / TicksPerDay;
-            long year = 5500 + days / DaysPerYear;
-            int quadrum = (int)(days % DaysPerYear / DaysPerQuadrum);
-            long day = days % DaysPerQuadrum + 1;
-            return day + Ordinal(day) + " of " + Quadrums[quadrum] + ", " + year;
+            long days = (absTicks + (long)(location.x / 15f * TicksPerHour)) / TicksPerDay;
+            return "Day " + (days % DaysPerYear + 1) + " of year " + (days / DaysPerYear + 1);
         }
-
-        private static string Ordinal(long n) =>
-            n % 100 is >= 11 and <= 13 ? "th" : (n % 10) switch { 1 => "st", 2 => "nd", 3 => "rd", _ => "th" };
 
         /// <summary>"2 days", "1.5 days", "3 hours".</summary>
         public static string ToStringTicksToPeriod(this int numTicks, bool allowSeconds = true, bool shortForm = false,
@@ -207,7 +198,7 @@ namespace RimWorld
     public class Pawn_WorkSettings : IExposable
     {
         private Pawn pawn;
-        private bool everWork = true;
+        public bool everWork = true;
         private Dictionary<WorkTypeDef, int> priorities = new Dictionary<WorkTypeDef, int>();
         public Pawn_WorkSettings(Pawn pawn) { this.pawn = pawn; }
 
@@ -285,7 +276,6 @@ namespace RimWorld
     public class Pawn_InteractionsTracker
     {
         private Pawn pawn;
-        public readonly List<InteractionDef> done = new List<InteractionDef>();
         public Pawn_InteractionsTracker(Pawn pawn) { this.pawn = pawn; }
 
         private static bool CanTalk(Pawn p) => p != null && p.Spawned && !p.Dead && !p.Downed && p.Awake();
@@ -295,7 +285,6 @@ namespace RimWorld
         public bool TryInteractWith(Pawn recipient, InteractionDef intDef)
         {
             if (recipient == pawn || !CanTalk(pawn) || !CanTalk(recipient) || pawn.Map != recipient.Map) return false;
-            done.Add(intDef);
             return true;
         }
 
@@ -407,8 +396,6 @@ namespace RimWorld
 
     public class CompUsable : ThingComp
     {
-        public readonly List<Pawn> usedBy = new List<Pawn>();
-
         /// <summary>Usable by a pawn who can move and reach the item (unless reach is ignored).</summary>
         public virtual AcceptanceReport CanBeUsedBy(Pawn p, bool forced = false, bool ignoreReserveAndReachable = false)
         {
@@ -422,7 +409,6 @@ namespace RimWorld
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void UsedBy(Pawn p)
         {
-            usedBy.Add(p);
             parent.stackCount--;
             if (parent.stackCount <= 0) parent.Destroy();
         }
@@ -476,7 +462,6 @@ namespace RimWorld
     public class BillStack
     {
         public Thing billGiver;
-        public List<Bill> bills = new List<Bill>();
     }
 
     public class Bill
@@ -722,10 +707,15 @@ namespace RimWorld.Planet
     }
 
     /// <summary>Pawns kept by the world while off every map.</summary>
-    public class WorldPawns
+    public class WorldPawns : IExposable
     {
-        public readonly List<Pawn> pawns = new List<Pawn>();
+        public List<Pawn> pawns = new List<Pawn>();
         public bool Contains(Pawn p) => pawns.Contains(p);
+        public void ExposeData()
+        {
+            Scribe_Collections.Look(ref pawns, "pawns", LookMode.Deep);
+            if (Scribe.mode == LoadSaveMode.LoadingVars) pawns ??= new List<Pawn>();
+        }
     }
 
     public static class WorldPawnsUtility

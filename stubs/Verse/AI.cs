@@ -129,7 +129,7 @@ namespace Verse.AI
             bool? keepCarryingThingOverride = null, bool continueSleeping = false, bool addToJobsThisTick = true,
             bool preToilReservationsCanFail = false)
         {
-            if (pawn.Dead || newJob?.def?.driverClass == null) return;
+            if (pawn.Dead || pawn.Downed || newJob?.def?.driverClass == null) return;
             if (curJob != null)
             {
                 var old = curJob;
@@ -458,7 +458,6 @@ namespace Verse.AI
         public Pawn pawn;
         public MentalStateDef def;
         private int age;
-        public bool causedByMood;
 
         public int Age => age;
 
@@ -488,7 +487,6 @@ namespace Verse.AI
         {
             Scribe_Defs.Look(ref def, "def");
             Scribe_Values.Look(ref age, "age");
-            Scribe_Values.Look(ref causedByMood, "causedByMood");
         }
     }
 
@@ -512,7 +510,6 @@ namespace Verse.AI
             var state = (MentalState)Activator.CreateInstance(stateDef.stateClass);
             state.pawn = pawn;
             state.def = stateDef;
-            state.causedByMood = causedByMood;
             if (state is MentalState_SocialFighting fight) fight.otherPawn = otherPawn;
             if (state is MentalState_MurderousRage rage) rage.target = otherPawn;
             curStateInt = state;
@@ -601,12 +598,11 @@ namespace Verse.Sound
         public static implicit operator SoundInfo(TargetInfo t) => new SoundInfo { target = t };
     }
 
-    /// <summary>No sound: each play is noted in a list.</summary>
+    /// <summary>No sound here: a sound played is heard by nobody.</summary>
     public static class SoundStarter
     {
-        public static readonly List<string> Played = new List<string>();
-        public static void PlayOneShotOnCamera(this SoundDef def, Map onlyThisMap = null) => Played.Add(def?.defName);
-        public static void PlayOneShot(this SoundDef def, SoundInfo info) => Played.Add(def?.defName);
+        public static void PlayOneShotOnCamera(this SoundDef def, Map onlyThisMap = null) { }
+        public static void PlayOneShot(this SoundDef def, SoundInfo info) { }
     }
 }
 

@@ -152,8 +152,8 @@ namespace Verse
         public bool humanlike;
         public FleshTypeDef fleshType;
         public BodyDef body;
-        public float painShockThreshold = 0.8f;
-        public float lethalDamageThreshold = 150f;
+        public float painShockThreshold = 0.75f;
+        public float lethalDamageThreshold = 120f;
         public bool IsFlesh => fleshType == null || fleshType.defName != "Mechanoid";
         public bool Humanlike => humanlike;
         public FleshTypeDef FleshType => fleshType;

@@ -58,6 +58,7 @@ namespace Verse
         {
             Scribe_Deep.Look(ref tickManager, "tickManager");
             Scribe_Deep.Look(ref factionManager, "factionManager");
+            Scribe_Deep.Look(ref worldPawns, "worldPawns");
             Scribe_Collections.Look(ref maps, "maps", LookMode.Deep);
             // Components are made by the constructor; each reads its own node.
             for (int i = 0; i < components.Count; i++)
@@ -209,8 +210,7 @@ namespace Verse
 
     public static class Rand
     {
-        private static System.Random random = new System.Random(1);
-        public static void Seed(int seed) => random = new System.Random(seed);
+        private static readonly System.Random random = new System.Random(1);
         public static float Value => (float)random.NextDouble();
         public static float Range(float min, float max) => min + (max - min) * Value;
         public static int Range(int min, int max) => random.Next(min, max);

@@ -19,7 +19,7 @@ namespace Verse
         public static bool Baby(this DevelopmentalStage s) => (s & (DevelopmentalStage.Baby | DevelopmentalStage.Newborn)) != 0;
     }
 
-    public class Pawn : ThingWithComps
+    public class Pawn : ThingWithComps, IThingHolder
     {
         public string nameShort;
         public Pawn_HealthTracker health;
@@ -68,6 +68,9 @@ namespace Verse
             genes = new Pawn_GeneTracker(this);
             mechanitor = new Pawn_MechanitorTracker(this);
         }
+
+        IThingHolder IThingHolder.ParentHolder => ParentHolder;
+        public ThingOwner GetDirectlyHeldThings() => carryTracker.innerContainer;
 
         public override string Label => nameShort ?? base.Label;
         public override string LabelShort => nameShort ?? base.LabelShort;
@@ -120,7 +123,6 @@ namespace Verse
             factor *= health.FactorForDamage(dinfo);
             if (dinfo.Def.ExternalViolenceFor(this)) factor *= this.GetStatValue(StatDefOf.IncomingDamageFactor);
             float amount = dinfo.Amount * factor;
-            result.totalDamageDealt = amount;
             if (amount <= 0f || dinfo.Def.hediff == null) return result;
             var part = dinfo.HitPart ?? RaceProps.body.corePart;
             var injury = (Hediff_Injury)HediffMaker.MakeHediff(dinfo.Def.hediff, this, part);
@@ -137,6 +139,7 @@ namespace Verse
             if (dead) return;
             var map = Map;
             var cell = Position;
+            var holder = holdingOwner;
             carryTracker.DropCarriedThing();
             mindState.mentalStateHandler.ClearMentalStateDirect();
             jobs.StopAll();
@@ -149,6 +152,7 @@ namespace Verse
             corpse.def = corpseDef;
             corpse.InnerPawn = this;
             if (map != null) GenSpawn.Spawn(corpse, cell, map);
+            else holder?.TryAdd(corpse);
         }
 
         public override void ExposeData()
@@ -165,6 +169,9 @@ namespace Verse
             Scribe_Deep.Look(ref health, "health", this);
             Scribe_Deep.Look(ref jobs, "jobs", this);
             Scribe_Deep.Look(ref mindState.mentalStateHandler, "mentalState", this);
+            var carried = carryTracker.CarriedThing;
+            Scribe_Deep.Look(ref carried, "carried");
+            if (Scribe.mode == LoadSaveMode.LoadingVars && carried != null) carryTracker.innerContainer.TryAdd(carried);
         }
     }
 
@@ -297,7 +304,7 @@ namespace Verse
 
         public bool Downed => downed;
         public bool Dead => pawn.Dead;
-        public float LethalDamageThreshold => pawn.RaceProps?.lethalDamageThreshold ?? 150f;
+        public float LethalDamageThreshold => pawn.RaceProps?.lethalDamageThreshold ?? 120f;
         public float FactorForDamage(DamageInfo dinfo) => damageFactor;
 
         public void AddHediff(Hediff h)
@@ -318,7 +325,7 @@ namespace Verse
                 pawn.Kill();
                 return;
             }
-            bool shouldBeDowned = hediffSet.PainTotal >= (pawn.RaceProps?.painShockThreshold ?? 0.8f);
+            bool shouldBeDowned = hediffSet.PainTotal >= (pawn.RaceProps?.painShockThreshold ?? 0.75f);
             if (shouldBeDowned && !downed)
             {
                 downed = true;
@@ -385,9 +392,8 @@ namespace Verse
     public class Pawn_DrawTracker
     {
         private readonly Pawn pawn;
-        public Thing lastMeleeTarget;
         public int meleeAttacks;
         public Pawn_DrawTracker(Pawn pawn) { this.pawn = pawn; }
-        public void Notify_MeleeAttackOn(Thing target) { lastMeleeTarget = target; meleeAttacks++; }
+        public void Notify_MeleeAttackOn(Thing target) => meleeAttacks++;
     }
 }

@@ -36,7 +36,6 @@ namespace Verse
         private readonly string text;
         public TaggedString(string text) { this.text = text; }
         public string RawText => text ?? "";
-        public string Resolve() => RawText;
         public TaggedString CapitalizeFirst() => new TaggedString(RawText.CapitalizeFirst());
         public bool NullOrEmpty() => string.IsNullOrEmpty(text);
         public static implicit operator string(TaggedString s) => s.RawText;

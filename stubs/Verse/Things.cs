@@ -173,7 +173,6 @@ namespace Verse
         {
             var result = new DamageWorker.DamageResult();
             HitPoints -= (int)Math.Ceiling(dinfo.Amount);
-            result.totalDamageDealt = dinfo.Amount;
             if (HitPoints <= 0) Destroy();
             return result;
         }
@@ -328,7 +327,6 @@ namespace Verse
     {
         public class DamageResult
         {
-            public float totalDamageDealt;
             public List<Hediff> hediffs = new List<Hediff>();
         }
     }

@@ -216,14 +216,15 @@ namespace Verse
             return text;
         }
 
-        /// <summary>A number field: the typed text stays in the buffer; a whole number within the range is taken.</summary>
+        /// <summary>A number field: the typed text stays in the buffer; a number of the value's kind within the range is taken.</summary>
         public static void TextFieldNumeric<T>(Rect rect, ref T val, ref string buffer, float min = 0f, float max = 1E+09f) where T : struct
         {
             buffer ??= Convert.ToString(val, CultureInfo.InvariantCulture);
             string typed = TextField(rect, buffer);
             if (typed == buffer) return;
             buffer = typed;
-            if (double.TryParse(typed, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) && d >= min && d <= max)
+            var style = typeof(T) == typeof(int) ? NumberStyles.Integer : NumberStyles.Float;
+            if (double.TryParse(typed, style, CultureInfo.InvariantCulture, out var d) && d >= min && d <= max)
                 val = (T)Convert.ChangeType(d, typeof(T), CultureInfo.InvariantCulture);
         }
 
@@ -350,8 +351,8 @@ namespace Verse
         public bool forcePause;
         public bool onlyOneOfTypeAllowed = true;
 
-        public virtual Vector2 InitialSize => new Vector2(500f, 500f);
-        protected virtual float Margin => 18f;
+        public virtual Vector2 InitialSize => new Vector2(400f, 300f);
+        protected virtual float Margin => 16f;
         public bool IsOpen => Find.WindowStack.Windows.Contains(this);
 
         public abstract void DoWindowContents(Rect inRect);
@@ -380,7 +381,6 @@ namespace Verse
         private readonly List<Window> windows = new List<Window>();
 
         public IReadOnlyList<Window> Windows => windows;
-        public bool IsOpen<T>() => windows.Any(w => w is T);
         public T WindowOfType<T>() where T : class => windows.OfType<T>().LastOrDefault();
 
         public void Add(Window window)
@@ -455,10 +455,9 @@ namespace Verse
         public string buttonAText = "Confirm";
         public Action buttonAAction;
         public string buttonBText = "Cancel";
-        public bool buttonADestructive;
 
         public static Dialog_MessageBox CreateConfirmation(string text, Action confirmedAct, bool destructive = false, string title = null) =>
-            new Dialog_MessageBox { text = text, buttonAAction = confirmedAct, buttonADestructive = destructive };
+            new Dialog_MessageBox { text = text, buttonAAction = confirmedAct };
 
         public override void DoWindowContents(Rect inRect)
         {
@@ -491,7 +490,7 @@ namespace Verse
 
     public static class TabDrawer
     {
-        public const float TabHeight = 32f;
+        public const float TabHeight = 30f;
 
         /// <summary>The tabs sit in a row over the top edge of the rect.</summary>
         public static TabRecord DrawTabs(Rect baseRect, List<TabRecord> tabs, float maxTabWidth = 200f)
@@ -721,7 +720,7 @@ namespace Verse
     {
         public readonly Mod mod;
         public Dialog_ModSettings(Mod mod) { this.mod = mod; doCloseX = true; }
-        public override Vector2 InitialSize => new Vector2(900f, 700f);
+        public override Vector2 InitialSize => new Vector2(800f, 600f);
         public override void DoWindowContents(Rect inRect) => mod.DoSettingsWindowContents(inRect);
         public override void PreClose() => mod.WriteSettingsOnClose();
     }
@@ -732,14 +731,14 @@ namespace RimWorld
     public abstract class MainTabWindow : Window
     {
         public MainButtonDef def;
-        public virtual Vector2 RequestedTabSize => new Vector2(1010f, 684f);
+        public virtual Vector2 RequestedTabSize => new Vector2(1000f, 600f);
         public override Vector2 InitialSize => RequestedTabSize;
     }
 
     /// <summary>The main buttons at the bottom; each opens its def's tab window.</summary>
     public class MainTabsRoot
     {
-        public const float BarHeight = 35f;
+        public const float BarHeight = 40f;
         public MainButtonDef OpenTab { get; private set; }
 
         public IEnumerable<MainButtonDef> VisibleButtons =>
@@ -798,7 +797,6 @@ namespace RimWorld
     public class CameraDriver
     {
         public IntVec3 position = IntVec3.Invalid;
-        public Map map;
         public void JumpToCurrentMapLoc(IntVec3 cell) => position = cell;
     }
 
@@ -848,7 +846,6 @@ namespace RimWorld
             var shown = t.Spawned ? t : t.ParentHolder as Thing ?? t;
             Find.Selector.ClearSelection();
             Find.Selector.Select(t.Spawned ? t : shown);
-            Find.CameraDriver.map = t.MapHeld;
             Find.CameraDriver.JumpToCurrentMapLoc(shown.Position);
         }
     }
