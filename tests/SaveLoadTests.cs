@@ -74,6 +74,7 @@ namespace SyviTo.Tests
             Assert.Equal(ids, (comp.NextLawId, comp.NextCaseId, comp.SaveToken, Find.TickManager.TicksGame));
             var jailed = comp.Cases[0];
             Assert.Same(Loaded(Bram), jailed.offender);
+            Assert.Same(Loaded(Ada), jailed.victim);
             Assert.Same(Loaded(Ada), jailed.enforcer);
             Assert.Same(Find.CurrentMap.spawnedThings.Single(t => t.def.defName == "Bed" && !((Building_Bed)t).ForPrisoners), jailed.oldBed);
             Assert.Equal("Table", CourtPlace.For(Find.CurrentMap).def.defName);
