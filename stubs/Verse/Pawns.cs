@@ -194,11 +194,11 @@ namespace Verse
         {
             Scribe_Defs.Look(ref def, "def");
             Scribe_Values.Look(ref severity, "severity");
-            int partIndex = part?.index ?? -1;
+            // The part is saved by its index in the body, and found again once the pawn is known.
+            if (Scribe.mode == LoadSaveMode.Saving) partIndex = part?.index ?? -1;
             Scribe_Values.Look(ref partIndex, "partIndex", -1);
-            if (Scribe.mode == LoadSaveMode.LoadingVars) this.partIndex = partIndex;
-            if (Scribe.mode == LoadSaveMode.PostLoadInit && this.partIndex >= 0)
-                part = pawn?.RaceProps?.body?.AllParts[this.partIndex];
+            if (Scribe.mode == LoadSaveMode.PostLoadInit && partIndex >= 0)
+                part = pawn?.RaceProps?.body?.AllParts[partIndex];
         }
 
         private int partIndex = -1;
