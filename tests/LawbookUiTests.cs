@@ -35,6 +35,12 @@ namespace SyviTo.Tests
             Assert.Equal(new[] { "Any mental break", "Any drug binge", "Any tantrum", "Any insulting spree", "Any aggressive break",
                 "Berserk", "Corpse obsession", "Drug binge (Binging Drug Extreme)", "Drug binge (Binging Drug Major)" },
                 shown.Skip(first + 1).Take(9));
+            // No two rows read the same: the human meat group is not the human meat food.
+            Assert.True(Ui.Click(Header("Ate")));
+            shown = Texts(picker).Where(t => t != "Core").ToList();
+            var ate = shown.Skip(shown.IndexOf(Header("Ate")) + 1).Take(ActCatalogue.EntriesOf("Ate").Count).ToList();
+            Assert.Contains("Anything with human meat", ate);
+            Assert.Equal(ate.Count, ate.Distinct().Count());
             Assert.Equal(new[] { "Alcohol", "Psychite", "Smokeleaf" }, ActCatalogue.ChemicalOptions);
             // Names the rules leave out stay out; a category's include list is taken in.
             Assert.Null(ActCatalogue.Get("RecordedAct/GaveGift"));
