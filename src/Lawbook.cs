@@ -302,7 +302,7 @@ namespace SyviTo
         /// </summary>
         public static bool MoreSpecific(ActEntry ea, Law a, ActEntry eb, Law b)
         {
-            if (ea.Rank != eb.Rank) return ea.Rank > eb.Rank;          // no group (2) beats a group (1), which beats one-off (0)
+            if (ea.Rank != eb.Rank) return ea.Rank > eb.Rank;          // a def (3) beats a group (2), which beats @any (1)
             // Group sizes are compared only when both entries have rank 2.
             if (ea.Rank == 2)
             {
