@@ -12,7 +12,7 @@ public static class Patch_Pawn_InteractionsTracker_TryInteractWith
     /// <summary>
     /// Passed to HookGuard.Fail so a logged failure names this hook.
     /// </summary>
-    public const string Where = "hook E, Pawn_InteractionsTracker.TryInteractWith";
+    public const string Where = "Pawn_InteractionsTracker.TryInteractWith";
 
     public static void Postfix(Pawn ___pawn, Pawn recipient, InteractionDef intDef, bool __result)
     {
@@ -49,7 +49,7 @@ public static class Patch_Pawn_InteractionsTracker_TryInteractWith
 [HarmonyPatch(typeof(Pawn_InteractionsTracker), "StartSocialFight")]
 public static class Patch_Pawn_InteractionsTracker_StartSocialFight
 {
-    public const string Where = "hook F, Pawn_InteractionsTracker.StartSocialFight";
+    public const string Where = "Pawn_InteractionsTracker.StartSocialFight";
 
     public static void Postfix(Pawn ___pawn, Pawn otherPawn)
     {
@@ -87,7 +87,7 @@ public static class Patch_Pawn_InteractionsTracker_StartSocialFight
 [HarmonyPatch(typeof(Pawn_RecordsTracker), "Increment")]
 public static class Patch_Pawn_RecordsTracker_Increment
 {
-    public const string Where = "hook R, Pawn_RecordsTracker.Increment";
+    public const string Where = "Pawn_RecordsTracker.Increment";
 
     public static void Postfix(Pawn_RecordsTracker __instance, RecordDef def)
     {
@@ -120,7 +120,7 @@ public static class Patch_Pawn_RecordsTracker_Increment
 [HarmonyPatch(typeof(Pawn_RecordsTracker), "AddTo")]
 public static class Patch_Pawn_RecordsTracker_AddTo
 {
-    public const string Where = "hook R, Pawn_RecordsTracker.AddTo";
+    public const string Where = "Pawn_RecordsTracker.AddTo";
 
     public static void Postfix(Pawn_RecordsTracker __instance, RecordDef def, float value)
     {
@@ -170,7 +170,7 @@ public static class Patch_Pawn_RecordsTracker_AddTo
 [HarmonyPatch(typeof(Verb_Ignite), "TryCastShot")]
 public static class Patch_Verb_Ignite_TryCastShot
 {
-    public const string Where = "hook I, Verb_Ignite.TryCastShot";
+    public const string Where = "Verb_Ignite.TryCastShot";
 
     public static void Postfix(Verb_Ignite __instance, bool __result)
     {
@@ -251,7 +251,7 @@ public static class DetectionHooks
 [HarmonyPatch(typeof(MentalState_CorpseObsession), "MentalStateTick")]
 public static class Patch_MentalState_CorpseObsession_MentalStateTick
 {
-    public const string Where = "hook J, MentalState_CorpseObsession.MentalStateTick";
+    public const string Where = "MentalState_CorpseObsession.MentalStateTick";
 
     /// <summary>
     /// Keyed weakly by the mental state, so the record goes away with the state and adds nothing to

@@ -9,7 +9,7 @@ namespace SyviTo;
 [HarmonyPatch(typeof(MentalStateHandler), "TryStartMentalState")]
 public static class Patch_MentalStateHandler_TryStartMentalState
 {
-    public const string Where = "hook A, MentalStateHandler.TryStartMentalState";
+    public const string Where = "MentalStateHandler.TryStartMentalState";
 
     /// <summary>
     /// The order flag is read before the break starts, because the break replaces the pawn's
@@ -98,7 +98,7 @@ public static class Patch_MentalStateHandler_TryStartMentalState
 [HarmonyPatch(typeof(Thing), "Ingested")]
 public static class Patch_Thing_Ingested
 {
-    public const string Where = "hook C, Thing.Ingested";
+    public const string Where = "Thing.Ingested";
 
     public struct State
     {
@@ -182,7 +182,7 @@ public static class Patch_Thing_Ingested
 [HarmonyPatch(typeof(HistoryEventsManager), "RecordEvent")]
 public static class Patch_HistoryEventsManager_RecordEvent
 {
-    public const string Where = "hook H, HistoryEventsManager.RecordEvent";
+    public const string Where = "HistoryEventsManager.RecordEvent";
 
     public static void Postfix(HistoryEvent historyEvent)
     {
@@ -221,7 +221,7 @@ public static class Patch_HistoryEventsManager_RecordEvent
 [HarmonyPatch(typeof(RecordsUtility), "Notify_BillDone")]
 public static class Patch_RecordsUtility_Notify_BillDone
 {
-    public const string Where = "hook B, RecordsUtility.Notify_BillDone";
+    public const string Where = "RecordsUtility.Notify_BillDone";
 
     public static void Postfix(Pawn billDoer, System.Collections.Generic.List<Thing> products)
     {

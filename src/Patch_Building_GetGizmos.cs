@@ -7,7 +7,7 @@ namespace SyviTo;
 [HarmonyPatch(typeof(Building), "GetGizmos")]
 public static class Patch_Building_GetGizmos
 {
-    public const string Where = "hook P, Building.GetGizmos";
+    public const string Where = "Building.GetGizmos";
 
     public static void Postfix(Building __instance, ref IEnumerable<Gizmo> __result)
     {

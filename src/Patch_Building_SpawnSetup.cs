@@ -6,7 +6,7 @@ namespace SyviTo;
 [HarmonyPatch(typeof(Building), "SpawnSetup")]
 public static class Patch_Building_SpawnSetup
 {
-    public const string Where = "hook P, Building.SpawnSetup";
+    public const string Where = "Building.SpawnSetup";
 
     public static void Postfix(Building __instance, bool respawningAfterLoad)
     {

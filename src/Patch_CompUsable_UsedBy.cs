@@ -17,7 +17,7 @@ namespace SyviTo
     [HarmonyPatch]
     public static class Patch_CompUsable_UsedBy
     {
-        public const string Where = "hook U, CompUsable.UsedBy";
+        public const string Where = "CompUsable.UsedBy";
 
         /// <summary>
         /// Per-thread nesting depth; only the outermost UsedBy on a thread may file a case, so an

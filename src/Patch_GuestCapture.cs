@@ -39,7 +39,7 @@ namespace SyviTo
 						return;
 					}
 				}
-			} catch (System.Exception e) { HookGuard.Fail("hook K, Pawn_GuestTracker.CapturedBy", e); }
+			} catch (System.Exception e) { HookGuard.Fail("Pawn_GuestTracker.CapturedBy", e); }
 		}
 	}
 
@@ -62,7 +62,7 @@ namespace SyviTo
 					if (!c.IsClosed && c.status == CaseStatus.Jailed && c.escapedTick < 0)
 						c.escapedTick = Find.TickManager?.TicksGame ?? 0;
 				}
-			} catch (System.Exception e) { HookGuard.Fail("escape hook, GuestUtility.Notify_PrisonerEscaped", e); }
+			} catch (System.Exception e) { HookGuard.Fail("GuestUtility.Notify_PrisonerEscaped", e); }
 		}
 	}
 }
