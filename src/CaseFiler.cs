@@ -99,7 +99,7 @@ public static class CaseFiler
         var state = c.offender.MentalState;
         return state?.def != null
                && state.def.defName == c.breakState
-               && Math.Abs(BreakStartTick(state) - c.breakStartTick) <= 120;
+               && Math.Abs(BreakStartTick(state) - c.breakStartTick) <= GameComponent_SyviTo.BreakStartTolerance;
     }
 
     private static int Now => Find.TickManager?.TicksGame ?? 0;

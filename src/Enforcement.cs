@@ -13,7 +13,7 @@ namespace SyviTo
         public const int SweepInterval = 250;
         public const int SentenceInterval = 2500;
         /// <summary>
-        /// MaintainOnlyDelay: value as given.
+        /// Ticks from a capture to setting the prisoner to maintain-only.
         /// </summary>
         public const int MaintainOnlyDelay = 2;
 

@@ -403,11 +403,11 @@ namespace SyviTo
                     buffer = kept.text;
                 int shown = law.days;
                 Widgets.TextFieldNumeric(days.ContractedBy(0f, 3f), ref shown, ref buffer,
-                                         1f, 50f);
+                                         Lawbook.MinDays, Lawbook.MaxDays);
                 // The same 1 to 50 range given to the field is checked again before storing, so a
                 // value outside it never reaches the lawbook.
-                if (shown != law.days && shown >= 1
-                    && shown <= 50)
+                if (shown != law.days && shown >= Lawbook.MinDays
+                    && shown <= Lawbook.MaxDays)
                 {
                     Lawbook.SetDays(law, shown);
                 }

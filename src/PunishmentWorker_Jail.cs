@@ -16,8 +16,8 @@ namespace SyviTo
     public static class JailFlow
     {
         /// <summary>
-        /// How long a sentence lasts, in ticks. Named slot first, then the number;
-        /// nothing said, a severity-named scope gets the classic days.
+        /// How long a sentence lasts, in ticks: the law's days, or the severity's
+        /// default days when no law stands.
         /// </summary>
         public static int SentenceTicks(LawCase c)
         {
@@ -26,15 +26,15 @@ namespace SyviTo
             // picks default days. 60000 ticks make one in-game day, so three days come to 180000
             // ticks.
             return law != null
-                ? Lawbook.ClampDays(law.days) * 60000
-                : Lawbook.DefaultDays(c?.severity ?? LawSeverity.Moderate) * 60000;
+                ? Lawbook.ClampDays(law.days) * GenDate.TicksPerDay
+                : Lawbook.DefaultDays(c?.severity ?? LawSeverity.Moderate) * GenDate.TicksPerDay;
         }
 
         /// <summary>
         /// How long one guilt token is good for: the sentence and then some.
         /// </summary>
         public static int RenewalTicks(LawCase c) =>
-            SentenceTicks(c) + 60000;
+            SentenceTicks(c) + GenDate.TicksPerDay;
 
         /// <summary>
         /// Begin serving: set the jail mode, and the bed if already held.
@@ -381,7 +381,7 @@ namespace SyviTo
                 c.waitReason = null;
             }
             // Without a bed, look again only once an hour.
-            if (c.waitReason == "SyviTo_Wait_NoBed" && Find.TickManager.TicksGame % 2500 != 0) return;
+            if (c.waitReason == "SyviTo_Wait_NoBed" && Find.TickManager.TicksGame % GenDate.TicksPerHour != 0) return;
             JailFlow.TryArrest(c, ignoreHold: false);
         }
 

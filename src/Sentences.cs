@@ -204,7 +204,7 @@ namespace SyviTo
             // The reset lets maintain-only be applied again for this new jailing.
             c.maintainOnlyDone = false;
             // Maintain-only is set a short delay after capture instead of right away.
-            Enforcement.Schedule(c, CaseTask.MaintainOnly, c.activeStage, 2);
+            Enforcement.Schedule(c, CaseTask.MaintainOnly, c.activeStage, Enforcement.MaintainOnlyDelay);
             CaseLetters.Jailed(c);
         }
 
