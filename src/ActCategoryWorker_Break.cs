@@ -29,14 +29,14 @@ public static class CatalogueGroups
         yield return DefGroup(cat, "@anyDrugBinge", d => StateIs(d, typeof(MentalState_BingingDrug)));
         yield return DefGroup(cat, "@anyTantrum", d => StateIs(d, typeof(MentalState_Tantrum)));
         yield return DefGroup(cat, "@anyInsultingSpree", d => StateIs(d, typeof(MentalState_InsultingSpree)));
-        yield return DefGroup(cat, "@anyAggressive", d => (d as MentalStateDef) is { IsAggro: true });
+        yield return DefGroup(cat, "@anyAggressive", d => d is MentalStateDef { IsAggro: true });
     }
 
     /// <summary>Every food and drug group.</summary>
     public static IEnumerable<ActGroup> Ate(string cat)
     {
         yield return new CatalogueAnyGroup(cat, AnyLabelKey(cat));
-        yield return DefGroup(cat, "@anyDrug", d => (d as ThingDef)?.IsDrug == true);
+        yield return DefGroup(cat, "@anyDrug", d => d is ThingDef { IsDrug: true });
         yield return DefGroup(cat, "@hardDrugs", d => DrugInfo.CategoryOf(d as ThingDef) == DrugCategory.Hard);
         yield return DefGroup(cat, "@socialDrugs", d => DrugInfo.CategoryOf(d as ThingDef) == DrugCategory.Social);
         yield return DefGroup(cat, "@medicalDrugs", d => DrugInfo.CategoryOf(d as ThingDef) == DrugCategory.Medical);
@@ -44,13 +44,13 @@ public static class CatalogueGroups
         // Defs with ingredients may hold meat, so they pass the def check and the event's recorded
         // facts decide.
         yield return ThingGroup(cat, "@anyMeat", ActFacts.Meat,
-            d => (d as ThingDef) is { } def && (RimWorld.FoodUtility.GetFoodKind(def) == RimWorld.FoodKind.Meat
+            d => d is ThingDef def && (RimWorld.FoodUtility.GetFoodKind(def) == RimWorld.FoodKind.Meat
                                                 || FoodFacts.HasIngredients(def)));
         yield return DefGroup(cat, "@rawMeatOrCorpse", d => FoodFacts.IsRawMeatOrCorpse(d as ThingDef));
         yield return ThingGroup(cat, "@humanMeat", ActFacts.HumanMeat,
-            d => (d as ThingDef) is { } def && (FoodFacts.SourceIsHumanlike(def) || FoodFacts.HasIngredients(def)));
+            d => d is ThingDef def && (FoodFacts.SourceIsHumanlike(def) || FoodFacts.HasIngredients(def)));
         yield return ThingGroup(cat, "@insectMeat", ActFacts.InsectMeat,
-            d => (d as ThingDef) is { } def && (FoodFacts.SourceIsInsect(def) || FoodFacts.HasIngredients(def)));
+            d => d is ThingDef def && (FoodFacts.SourceIsInsect(def) || FoodFacts.HasIngredients(def)));
         yield return DefGroup(cat, "@rawFood", d => FoodFacts.IsRawFood(d as ThingDef));
         yield return DefGroup(cat, "@anyMeal", d => FoodFacts.IsMeal(d as ThingDef));
     }

@@ -53,7 +53,7 @@ namespace SyviTo
             // Larger values sort first on every key, so the newest, most severe, highest-id case
             // leads.
             if (a.openTick != b.openTick) return a.openTick > b.openTick;
-            if (a.severity != b.severity) return (int)a.severity > (int)b.severity;
+            if (a.severity != b.severity) return a.severity > b.severity;
             return a.id > b.id;
         }
 

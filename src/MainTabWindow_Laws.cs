@@ -474,7 +474,7 @@ namespace SyviTo
             Rect well = rect.ContractedBy(0f, 2f);
             // The dropdown's own value getter returns nothing; the label is passed in as text, and
             // each choice applies itself through its action.
-            Widgets.Dropdown(well, law, l => (object)null,
+            Widgets.Dropdown(well, law, l => null,
                 l => Elements(choices(l)),
                 label.Truncate(well.width - ScrollBar));
         }

@@ -230,7 +230,7 @@ namespace SyviTo
             if (c == null || c.releaseTick < 0) return "";
             Map map = c.offender?.MapHeld;
             Vector2 longLat = map != null ? Find.WorldGrid.LongLatOf(map.Tile) : Vector2.zero;
-            return GenDate.DateFullStringAt((long)GenDate.TickGameToAbs(c.releaseTick), longLat);
+            return GenDate.DateFullStringAt(GenDate.TickGameToAbs(c.releaseTick), longLat);
         }
     }
 }
