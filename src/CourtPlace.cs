@@ -122,9 +122,8 @@ public static class CourtPlace
         }
 
         // The last fallback needs both: minifiable, and built from the furniture menu.
-        var minifiable = d.Minifiable && furnitureCategory != null &&
-                         d.designationCategory == furnitureCategory;
-        return minifiable;
+        return d.Minifiable && furnitureCategory != null &&
+               d.designationCategory == furnitureCategory;
     }
 
     public static Building For(Map map) => GameComponent_SyviTo.Instance?.CourtPlaceOn(map);

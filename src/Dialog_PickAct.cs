@@ -38,11 +38,7 @@ namespace SyviTo
 
         public static Dialog_PickAct ForNewRow()
         {
-            return new Dialog_PickAct(key =>
-            {
-                Law added;
-                LawbookUi.AddFromPicker(key, out added);
-            });
+            return new Dialog_PickAct(key => LawbookUi.AddFromPicker(key, out _));
         }
 
         // Changes the act of an existing row, opening the row's category.

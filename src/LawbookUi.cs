@@ -116,10 +116,8 @@ namespace SyviTo
             // Compared after normalising so an old or differently written option still marks the
             // right choice as selected.
             string current = DrugOptions.Normalize(law.option);
-            foreach (var value in values)
+            foreach (var option in values)
             {
-                // Copied per pass so each choice's action captures its own value.
-                string option = value;
                 choices.Add(new RowChoice
                 {
                     label = DrugOptions.Label(option), payload = option,
@@ -139,9 +137,8 @@ namespace SyviTo
             var e = law.Entry;
             // A missing act offers only its current stage, shown disabled with the missing text as
             // the reason.
-            foreach (var stage in e == null ? new[] { law.stage } : Lawbook.StagesOf(e))
+            foreach (var s in e == null ? new[] { law.stage } : Lawbook.StagesOf(e))
             {
-                var s = stage;
                 choices.Add(new RowChoice
                 {
                     label = LawLabels.Stage(s), payload = s, selected = s == law.stage,
@@ -157,9 +154,8 @@ namespace SyviTo
             var choices = new List<RowChoice>();
             if (law == null) return choices;
             // Every severity is offered for every row, with no dependence on the act.
-            foreach (LawSeverity severity in Enum.GetValues(typeof(LawSeverity)))
+            foreach (LawSeverity s in Enum.GetValues(typeof(LawSeverity)))
             {
-                var s = severity;
                 choices.Add(new RowChoice
                 {
                     label = LawLabels.Severity(s), payload = s, selected = s == law.severity,
@@ -185,9 +181,8 @@ namespace SyviTo
             }
             // The list depends on the stage, so changing stage can leave the saved punishment out
             // of this list.
-            foreach (var p in Lawbook.PunishmentsFor(e, law.stage))
+            foreach (var punishment in Lawbook.PunishmentsFor(e, law.stage))
             {
-                var punishment = p;
                 choices.Add(new RowChoice
                 {
                     label = punishment.LabelCap.ToString(), payload = punishment,

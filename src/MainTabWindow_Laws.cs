@@ -506,11 +506,10 @@ namespace SyviTo
             // The row list is refilled into the same list each frame, so no new list is made per
             // repaint.
             CaseLog.FillRows(caseRows, showClosed);
-            var cases = caseRows;
             Rect column = new Rect(rect.x, toolbar.yMax + Gap,
                                    rect.width, rect.yMax - toolbar.yMax - Gap);
 
-            if (cases.Count == 0)
+            if (caseRows.Count == 0)
             {
                 using (new TextBlock(GameFont.Small, TextAnchor.UpperLeft, ColoredText.SubtleGrayColor))
                     Widgets.Label(column, "SyviTo_NoCases".Translate());
@@ -534,18 +533,18 @@ namespace SyviTo
 
             Rect viewport = new Rect(column.x, header.yMax,
                                      column.width, column.yMax - header.yMax);
-            Rect full = new Rect(0f, 0f, viewport.width - ScrollBar, cases.Count * RowHeight);
+            Rect full = new Rect(0f, 0f, viewport.width - ScrollBar, caseRows.Count * RowHeight);
             Widgets.BeginScrollView(viewport, ref caseScroll, full);
             try
             {
                 int first = Mathf.Max(0, Mathf.FloorToInt(caseScroll.y / RowHeight));
-                int last = Mathf.Min(cases.Count - 1,
+                int last = Mathf.Min(caseRows.Count - 1,
                                      Mathf.CeilToInt((caseScroll.y + viewport.height) / RowHeight));
                 // The loop relies on last being clamped to Count-1; an empty list never reaches
                 // this point because of the early return above.
                 for (int i = first; i <= last; i++)
                 {
-                    try { DrawCase(new Rect(0f, i * RowHeight, full.width, RowHeight), cases[i], i); }
+                    try { DrawCase(new Rect(0f, i * RowHeight, full.width, RowHeight), caseRows[i], i); }
                     catch (System.Exception ex)
                     {
                         LawsLog.Once("Cases row", ex);
