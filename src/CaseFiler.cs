@@ -145,7 +145,7 @@ public static class CaseFiler
             return null;
         }
 
-        var drugAct = new ActEvent("Break", state.def, act.offender)
+        var breakAct = new ActEvent("Break", state.def, act.offender)
         {
             victim = act.victim,
             thing = act.thing,
@@ -155,12 +155,12 @@ public static class CaseFiler
             notes = act.notes,
             mentalState = state
         };
-        var drug = Lawbook.BestRow(drugAct, LawStage.DidIt);
+        var breakLaw = Lawbook.BestRow(breakAct, LawStage.DidIt);
         var startTick = BreakStartTick(state);
         var breakCase = comp.BreakCaseOf(act.offender, state.def.defName, startTick);
         // With neither an existing break case nor a law covering the linked act, the act falls
         // back to ordinary filing.
-        if (breakCase == null && drug == null)
+        if (breakCase == null && breakLaw == null)
         {
             return null;
         }
@@ -168,7 +168,7 @@ public static class CaseFiler
         var now = Now;
         if (breakCase == null)
         {
-            breakCase = Open(drug, drugAct, LawStage.DidIt);
+            breakCase = Open(breakLaw, breakAct, LawStage.DidIt);
             breakCase.breakState = state.def.defName;
             breakCase.breakStartTick = startTick;
             // Open counts the act as 1 for DidIt and sets its DidIt law; both are reset so the
@@ -195,7 +195,7 @@ public static class CaseFiler
         {
             // Prefer the concrete act's own law when it is more severe than the
             // linked break law.
-            Law best = drug;
+            Law best = breakLaw;
             if (own != null && (best == null || own.severity > best.severity))
             {
                 best = own;

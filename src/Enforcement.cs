@@ -125,7 +125,7 @@ namespace SyviTo
             var comp = GameComponent_SyviTo.Instance;
             if (c == null || comp == null || queue.Count == 0)
                 return false;
-            List<Entry> now = null;
+            List<Entry> ready = null;
             for (int i = 0; i < queue.Count; i++)
             {
                 var e = queue[i];
@@ -134,14 +134,14 @@ namespace SyviTo
                 var def = c.LawFor(e.stage)?.PunishmentDef;
                 if (def == null || !filter(def))
                     continue;
-                (now ?? (now = new List<Entry>())).Add(e);
+                (ready ?? (ready = new List<Entry>())).Add(e);
             }
-            if (now == null)
+            if (ready == null)
                 return false;
             // Entries are taken out before dispatching so a dispatch cannot meet its own entry
             // again.
-            queue.RemoveAll(e => now.Contains(e));
-            foreach (var e in now)
+            queue.RemoveAll(e => ready.Contains(e));
+            foreach (var e in ready)
             {
                 try { Dispatch(comp, c, e.stage); }
                 catch (Exception ex) { HookGuard.Fail("Enforcement " + e.task, ex); }

@@ -93,7 +93,7 @@ public class JobDriver_Subdue : JobDriver
 
             // Pain is read before the blow so the pain this blow added can be measured.
             var painBefore = target.health.hediffSet.PainTotal;
-            var rawDamage = SubdueHits.Hit(pawn, target);
+            var painDealt = SubdueHits.Hit(pawn, target);
             if (target.Dead)
             {
                 EndJobWith(JobCondition.Incompletable);
@@ -117,7 +117,7 @@ public class JobDriver_Subdue : JobDriver
             var painDone = target.health.hediffSet.PainTotal - painBefore;
             // A hit whose pain falls short of a share of what it dealt counts
             // as painless.
-            if (rawDamage <= 0f || painDone < rawDamage * PainShare)
+            if (painDealt <= 0f || painDone < painDealt * PainShare)
             {
                 painlessHits++;
             }

@@ -293,10 +293,10 @@ namespace SyviTo
         /// <summary>Open cases for this law whose status is jailed.</summary>
         public static int JailedCount(Law law)
         {
-            var game = GameComponent_SyviTo.Instance;
-            if (game == null || law == null) return 0;
+            var comp = GameComponent_SyviTo.Instance;
+            if (comp == null || law == null) return 0;
             int n = 0;
-            foreach (var c in game.Cases)
+            foreach (var c in comp.Cases)
             {
                 // Closed cases and cases in any status but jailed are not counted.
                 if (c.IsClosed || c.status != CaseStatus.Jailed) continue;

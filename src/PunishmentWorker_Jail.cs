@@ -126,12 +126,12 @@ namespace SyviTo
             if (!o.Downed && Enforcers.FightsBack(o)) { WaitReasons.Set(c, "SyviTo_Wait_HostileBreak"); return false; }
             if (o.carryTracker?.CarriedThing is Pawn) { WaitReasons.Set(c, "SyviTo_Wait_Carrying"); return false; }
             if (Enforcers.DangerBlocks(o)) { WaitReasons.Set(c, "SyviTo_Wait_Danger"); return false; }
-            Pawn e = Enforcers.Pick(c, EnforcerNeed.Arrest, out string entryWhy);
+            Pawn e = Enforcers.Pick(c, EnforcerNeed.Arrest, out string why);
             if (e == null)
             {
                 // Only a missing enforcer sends a letter; other reasons from Pick just set the
                 // wait reason.
-                if (WaitReasons.Set(c, entryWhy) && entryWhy == "SyviTo_Wait_NoEnforcer" &&
+                if (WaitReasons.Set(c, why) && why == "SyviTo_Wait_NoEnforcer" &&
                     CaseLetters.Once(c, "NoEnforcer"))
                 {
                     CaseLetters.NoEnforcer(c);

@@ -316,17 +316,17 @@ public static class SubdueHits
     /// </summary>
     public static float RoomToLive(Pawn target)
     {
-        var roomToLive = 0f;
+        var injurySeverity = 0f;
         var hediffs = target.health.hediffSet.hediffs;
         for (var i = 0; i < hediffs.Count; i++)
         {
             if (hediffs[i] is Hediff_Injury injury)
             {
-                roomToLive += injury.Severity;
+                injurySeverity += injury.Severity;
             }
         }
 
-        return target.health.LethalDamageThreshold * LethalShare - roomToLive;
+        return target.health.LethalDamageThreshold * LethalShare - injurySeverity;
     }
 
     /// <summary>The lowest hit points a blow may leave a part at: half its health.</summary>
