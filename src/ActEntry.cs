@@ -10,7 +10,7 @@ namespace SyviTo;
 /// </summary>
 public class ActEntry
 {
-    /// <summary>"Category:name", the key rows and cases store.</summary>
+    /// <summary>"category/name", the key rows and cases store.</summary>
     public string key;
     public string categoryId;
     /// <summary>Underlying def name, or the group id for groups.</summary>

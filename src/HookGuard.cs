@@ -13,7 +13,7 @@ namespace SyviTo
         /// </summary>
         public static void Fail(string where, Exception e) => LawsLog.Once(where, e);
 
-        /// <summary>The kind that produces nothing either: on a throw, the rest of <paramref name="body"/> is skipped.</summary>
+        /// <summary>Runs <paramref name="body"/> under the guard: on a throw, the rest of it is skipped.</summary>
         public static void Run(string where, Action body)
         {
             try { body(); } catch (Exception e) { Fail(where, e); }
